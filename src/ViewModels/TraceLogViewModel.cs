@@ -7,8 +7,11 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml;
 
@@ -77,9 +80,6 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             try
             {
                 _isExternalLog = true;
-                // Suspension is set before parsing, so the Enqueue in the catch below returns at
-                // once and load errors are not shown as entries.
-                _suspended = true;
                 XmlDocument sourceDoc = new XmlDocument();
                 // With no resolver, external entities and DTDs in the loaded string are not
                 // fetched.
@@ -93,13 +93,13 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                 XmlNode node = root.FirstChild;
                 if (node == null)
                     throw new Exception("No log items to display");
-                // Each child of the root becomes an item; the loaded nodes are not copied into
-                // _doc, so export and auto dump of this instance carry only the empty new
-                // document.
+                // Each child of the root becomes an item, and is copied as it is into _doc, so
+                // export and ReadLog of this instance give the loaded items.
                 for (; node != null; node = node.NextSibling)
                 {
                     LogItemModel item = new LogItemModel(node);
                     _logItemsList.Add(item);
+                    _nodeVIMTraceLog.AppendChild(_doc.ImportNode(node, true));
                 }
                 // Applies LogMax and builds the displayed list; a file with more items than LogMax
                 // keeps only the highest ItemNo values.
@@ -107,9 +107,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             }
             catch (Exception ex)
             {
-                // The exception is built into the log but Enqueue drops it while suspended.
+                // A load error is shown as an entry of this log.
                 Enqueue(GetType().Name, "Constructor", ex);
             }
+            // Suspended only now, so the load error above is still logged.
+            _suspended = true;
         }
 
         public bool AutoDump
@@ -297,7 +299,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                     _classFilters.Clear();
                     _typeFilters.Clear();
                     TrimLogSize();
-                }), new Predicate<object>(_ => _classFilters.Count > 0 && _typeFilters.Count > 0));
+                }), new Predicate<object>(_ => _classFilters.Count > 0 || _typeFilters.Count > 0));
             }
         }
 
@@ -418,7 +420,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("PrintLogCommand", new Action<object>(_ => { }),
+                return GetCommand("PrintLogCommand", new Action<object>(_ => PrintLog()),
                     new Predicate<object>(_ => SelectedType != null));
             }
         }
@@ -446,9 +448,9 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                     if (SearchTypeRequestEvent != null)
                     {
                         string searchType = LastSearchType;
-                        // The search starts after the selected item; with no selection, or with
-                        // the first item selected, nothing happens.
-                        if (SelectedType != null && SelectedType != _displayItemsList[0])
+                        // The search starts after the selected item; with no selection nothing
+                        // happens.
+                        if (SelectedType != null)
                         {
                             // LastIndexOf gives the position of the selected instance; starting
                             // one past it skips the current item.
@@ -480,7 +482,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                     if (SearchTypeRequestEvent != null)
                     {
                         string searchType = LastSearchType;
-                        if (SelectedType != null && SelectedType != _displayItemsList[0])
+                        if (SelectedType != null)
                         {
                             int startIndex = _displayItemsList.LastIndexOf(SelectedType) + 1;
                             int foundIndex = PerformTypeSearch(searchType, startIndex, _displayItemsList.Count - 1, true);
@@ -504,12 +506,12 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                     if (SearchTextRequestEvent != null)
                     {
                         string searchText = LastSearchText;
-                        if (SelectedText != null && SelectedText != _displayItemsList[0])
+                        if (SelectedText != null)
                         {
                             int startIndex = _displayItemsList.LastIndexOf(SelectedText) + 1;
                             if (SearchTextRequestEvent(this, ref searchText))
                             {
-                                // PerformTextSearch matches against TypeText, case-sensitively.
+                                // PerformTextSearch matches against MessageText, case-sensitively.
                                 int foundIndex = PerformTextSearch(searchText, startIndex, _displayItemsList.Count - 1, true);
                                 if (foundIndex != -1)
                                 {
@@ -529,17 +531,17 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             {
                 return GetCommand("SearchNextTextCommand", new Action<object>(_ =>
                 {
-                    if (SearchTypeRequestEvent != null)
+                    if (SearchTextRequestEvent != null)
                     {
-                        string searchType = LastSearchType;
-                        if (SelectedType != null && SelectedType != _displayItemsList[0])
+                        string searchText = LastSearchText;
+                        if (SelectedText != null)
                         {
-                            int startIndex = _displayItemsList.LastIndexOf(SelectedType) + 1;
-                            int foundIndex = PerformTypeSearch(searchType, startIndex, _displayItemsList.Count - 1, true);
+                            int startIndex = _displayItemsList.LastIndexOf(SelectedText) + 1;
+                            int foundIndex = PerformTextSearch(searchText, startIndex, _displayItemsList.Count - 1, true);
                             if (foundIndex != -1)
                             {
                                 NavigateToItem(foundIndex);
-                                LastSearchType = searchType;
+                                LastSearchText = searchText;
                             }
                         }
                     }
@@ -673,9 +675,15 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         public void SetSearchBoxRequestHandler(SearchTextRequestHandler handler, bool subscribe)
         {
             if (subscribe)
+            {
                 SearchTypeRequestEvent += handler;
+                SearchTextRequestEvent += handler;
+            }
             else
+            {
                 SearchTypeRequestEvent -= handler;
+                SearchTextRequestEvent -= handler;
+            }
         }
 
         public void SetSortedHandler(SortedHandler handler, bool subscribe)
@@ -871,6 +879,24 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             }
         }
 
+        private void PrintLog()
+        {
+            PrintDialog dialog = new PrintDialog();
+            bool? result = dialog.ShowDialog();
+            if (result.HasValue && result.Value)
+            {
+                // One column the width of the page, in the viewer's fixed-width font.
+                FlowDocument document = new FlowDocument(new Paragraph(new Run(SelectedType.LogMessage)))
+                {
+                    FontFamily = new FontFamily("Courier New"),
+                    PageHeight = dialog.PrintableAreaHeight,
+                    PageWidth = dialog.PrintableAreaWidth,
+                    ColumnWidth = dialog.PrintableAreaWidth
+                };
+                dialog.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator, "Trace Log Entry " + SelectedType.ItemNo);
+            }
+        }
+
         public void NavigateToItem(int index)
         {
             if (_displayItemsList.Count == 0)
@@ -919,8 +945,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             for (int i = startIndex; i <= endIndex; i++)
             {
                 LogItemModel item = _displayItemsList[i];
-                string typeText = item.TypeText;
-                if (typeText.Contains(text))
+                string messageText = item.MessageText;
+                if (messageText.Contains(text))
                 {
                     foundIndex = i;
                     break;

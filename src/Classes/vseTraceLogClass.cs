@@ -179,12 +179,6 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
                     //Launch a window to show the log. . .
                     _traceLogView = new TraceLogViewer(this.UseSoftwareRendering);
 
-                    // Set only on the view model passed in when the window is first created, not
-                    // on view models used later with the same window.
-                    viewModel.CloseCallback = (LogItemModel o) =>
-                    {
-                        _traceLogView.Close();
-                    };
                     _traceLogView.Closing += _traceLogView_Closing;
 
                     InternalLog.SetMessageBoxRequestHandler(_traceLogView.ShowMessage, true);
@@ -193,6 +187,11 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
                     // search and message-box handlers.
                     InternalLog.SetSortedHandler(_traceLogView.SortedHandler, true);
                 }
+                // Set on every view model shown in the window, so Close works after a switch.
+                viewModel.CloseCallback = (LogItemModel o) =>
+                {
+                    _traceLogView.Close();
+                };
                 _traceLogView.Title = title;
                 _traceLogView.DataContext = viewModel;
                 return true;

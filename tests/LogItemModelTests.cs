@@ -58,8 +58,8 @@ namespace ClinSchd.Infrastructure.TraceLog.Tests
                 new string('_', 36) + "Results" + new string('_', 36),
                 "LogText Error RPC Processing Results: Object reference not set to an instance of an object."),
                 new LogItemModel(1, "X", new List<string> { "a" }, null).MessageText);
-            Assert.Contains("#7: Unsupported RPC parameter type: Int32\n",
-                new LogItemModel(1, "X", new Dictionary<int, object> { { 7, 3 } }, new string[0]).MessageText);
+            Assert.Contains("#7: Unsupported RPC parameter type: Int32\n#8:  \n",
+                new LogItemModel(1, "X", new Dictionary<int, object> { { 7, 3 }, { 8, null } }, new string[0]).MessageText);
             Assert.EndsWith("Array [0]\nThe RPC returned an empty array.",
                 new LogItemModel(1, "X", "", new string[0]).MessageText);
         }

@@ -428,13 +428,13 @@ namespace ClinSchd.Infrastructure.TraceLog.Models
                                 builder.Add($"   {sKey}: {sVal}");
                             }
                         }
-                        else if (value is string)
+                        // A null value is shown like a string with no text.
+                        else if (value is string || value == null)
                         {
                             builder.Add($"#{(String.IsNullOrEmpty(key) ? "??" : key)}:  {((string)value)}");
                         }
                         else
                         {
-                            // A null value in the dictionary throws here on GetType.
                             builder.Add($"#{key}: Unsupported RPC parameter type: {value.GetType().Name}");
                         }
                     }

@@ -257,6 +257,9 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
             if (_enabled)
             {
                 TraceLogViewModel viewModel = new TraceLogViewModel(sourceXML);
+                // A modeless viewer that is open is closed first, as ShowDialog throws on a
+                // visible window; CreateLogViewer then makes a new one.
+                _traceLogView?.Close();
                 if (CreateLogViewer(viewModel, title))
                     result = _traceLogView.ShowDialog();
             }
@@ -270,6 +273,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
 
             if (_enabled)
             {
+                _traceLogView?.Close();
                 if (CreateLogViewer(InternalLog))
                     result = _traceLogView.ShowDialog();
             }

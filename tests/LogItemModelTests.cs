@@ -26,6 +26,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Tests
             Assert.StartsWith("Logged at ", item.LogMessage);
             Assert.EndsWith("\n\nid[SOH]42[RS]\n" + Footer + Footer, item.LogMessage);
             Assert.Equal("\nid[SOH]42[RS]\n" + Footer + Footer, item.XmlLogMessage);
+            Assert.Equal("\n\n" + Footer + Footer, new LogItemModel(5, "Scheduler", "Save", (string)null).XmlLogMessage);
         }
 
         [Fact]

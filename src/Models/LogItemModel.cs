@@ -537,10 +537,12 @@ namespace ClinSchd.Infrastructure.TraceLog.Models
             };
 
         /// <summary>
-        /// A null source throws on the first Replace.
+        /// A null source gives no text, so an entry logged with a null message still renders.
         /// </summary>
         private string ReplaceBadStuff(string source)
         {
+            if (source == null)
+                return string.Empty;
             foreach (var entry in ControlCodeMap)
                 source = source.Replace(((char)entry.Key).ToString(), entry.Value);
 

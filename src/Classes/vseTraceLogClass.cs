@@ -26,9 +26,9 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
         #region Windows API methods and values. . .
         private const int WM_SYSCOMMAND = 0x0112;
         private const int MF_SEPARATOR = 0x00000800;
-        private const int MF_TRACE_LOG = 0x00000400;
+        private const int MF_BYPOSITION = 0x00000400;
 
-        private const int SETTINGS_SYS_MENU_ID = 1000;
+        private const int TRACE_LOG_SYS_MENU_ID = 1000;
 
         [DllImport("User32")]
         private static extern IntPtr GetSystemMenu(IntPtr hWnd, bool bRevert);
@@ -90,8 +90,8 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
 
                 // The separator and the command are inserted at positions 5 and 6 of the system
                 // menu; calling this twice for a window adds them twice.
-                InsertMenu(sysMenu, 5, MF_SEPARATOR | MF_TRACE_LOG, 0, string.Empty); // <-- Add a menu seperator
-                InsertMenu(sysMenu, 6, MF_TRACE_LOG, SETTINGS_SYS_MENU_ID, "Show Trace Log");
+                InsertMenu(sysMenu, 5, MF_SEPARATOR | MF_BYPOSITION, 0, string.Empty); // <-- Add a menu seperator
+                InsertMenu(sysMenu, 6, MF_BYPOSITION, TRACE_LOG_SYS_MENU_ID, "Show Trace Log");
 
                 HwndSource source = HwndSource.FromHwnd(handle);
                 // Without the hook, picking "Show Trace Log" would do nothing; a window with no
@@ -354,7 +354,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
             {
                 // Compares the whole wParam with the command id, without masking off the low four
                 // bits.
-                if (wParam.ToInt32() == SETTINGS_SYS_MENU_ID)
+                if (wParam.ToInt32() == TRACE_LOG_SYS_MENU_ID)
                 {
                     if (_showModal)
                         ViewLogModal();

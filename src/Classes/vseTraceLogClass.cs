@@ -103,8 +103,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
         public string FormatExceptionMessage(string className, string methodName, Exception exception)
         {
             // Item number 0 because this item only formats text and is never added to the log.
-            ClinSchd.Infrastructure.TraceLog.Models.LogItemModel item = new ClinSchd.Infrastructure.TraceLog.Models.LogItemModel(0, className, methodName, exception);
-            return item.MessageText;
+            return new LogItemModel(0, className, methodName, exception).MessageText;
         }
 
         private TraceLogViewModel InternalLog
@@ -198,7 +197,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Classes
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(ex.Message);
+                MessageBox.Show(ex.Message);
             }
             return false;
         }

@@ -409,8 +409,7 @@ namespace ClinSchd.Infrastructure.TraceLog.Models
                         string key = entry.Key.ToString();
                         object value = entry.Value;
 
-                        // Both checks test the same type, so this branch handles string[] only.
-                        if (value is string[] || value is string[])
+                        if (value is string[])
                         {
                             builder.Add($"#{key}:");
                             string[] stringArr = (string[])value;
@@ -422,16 +421,12 @@ namespace ClinSchd.Infrastructure.TraceLog.Models
                             builder.Add($"#{key}:");
                             Dictionary<string, string> stringDict = (Dictionary<string, string>)value;
                             foreach (var dictEntry in stringDict)
-                            {
-                                string sKey = dictEntry.Key;
-                                string sVal = dictEntry.Value;
-                                builder.Add($"   {sKey}: {sVal}");
-                            }
+                                builder.Add($"   {dictEntry.Key}: {dictEntry.Value}");
                         }
                         // A null value is shown like a string with no text.
                         else if (value is string || value == null)
                         {
-                            builder.Add($"#{(String.IsNullOrEmpty(key) ? "??" : key)}:  {((string)value)}");
+                            builder.Add($"#{(String.IsNullOrEmpty(key) ? "??" : key)}:  {value}");
                         }
                         else
                         {

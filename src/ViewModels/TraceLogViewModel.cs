@@ -917,9 +917,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             int foundIndex = -1;
             for (int i = startIndex; i <= endIndex; i++)
             {
-                LogItemModel item = _displayItemsList[i];
-                string typeText = item.TypeText;
-                if (typeText.ToUpper().Contains(type.ToUpper()))
+                if (_displayItemsList[i].TypeText.ToUpper().Contains(type.ToUpper()))
                 {
                     foundIndex = i;
                     break;
@@ -944,9 +942,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
             int foundIndex = -1;
             for (int i = startIndex; i <= endIndex; i++)
             {
-                LogItemModel item = _displayItemsList[i];
-                string messageText = item.MessageText;
-                if (messageText.Contains(text))
+                if (_displayItemsList[i].MessageText.Contains(text))
                 {
                     foundIndex = i;
                     break;

@@ -21,11 +21,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SaveCommand", new Action<object>(_ =>
+                return GetCommand("SaveCommand", _ =>
                 {
                     if (CloseCallback != null)
                         CloseCallback(SearchText);
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -33,11 +33,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("CloseCommand", new Action<object>(_ =>
+                return GetCommand("CloseCommand", _ =>
                 {
                     if (CloseCallback != null)
                         CloseCallback(null);
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
     }

@@ -266,11 +266,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("CloseCommand", new Action<object>(_ =>
+                return GetCommand("CloseCommand", _ =>
                 {
                     if (CloseCallback != null)
                         CloseCallback(null);
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -278,7 +278,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("ClearCommand", new Action<object>(_ =>
+                return GetCommand("ClearCommand", _ =>
                 {
                     _displayItemsList.Clear();
                     _logItemsList.Clear();
@@ -286,7 +286,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                     // so numbering goes on from the old value.
                     InitializeXML();
                     TrimLogSize();
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -294,12 +294,12 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("ClearAllFiltersCommand", new Action<object>(_ =>
+                return GetCommand("ClearAllFiltersCommand", _ =>
                 {
                     _classFilters.Clear();
                     _typeFilters.Clear();
                     TrimLogSize();
-                }), new Predicate<object>(_ => _classFilters.Count > 0 || _typeFilters.Count > 0));
+                }, _ => _classFilters.Count > 0 || _typeFilters.Count > 0);
             }
         }
 
@@ -307,11 +307,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("ClearClassFiltersCommand", new Action<object>(_ =>
+                return GetCommand("ClearClassFiltersCommand", _ =>
                 {
                     _classFilters.Clear();
                     TrimLogSize();
-                }), new Predicate<object>(_ => _classFilters.Count > 0));
+                }, _ => _classFilters.Count > 0);
             }
         }
 
@@ -319,11 +319,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("ClearTypeFiltersCommand", new Action<object>(_ =>
+                return GetCommand("ClearTypeFiltersCommand", _ =>
                 {
                     _typeFilters.Clear();
                     TrimLogSize();
-                }), new Predicate<object>(_ => _typeFilters.Count > 0));
+                }, _ => _typeFilters.Count > 0);
             }
         }
 
@@ -331,8 +331,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("ExportCommand", new Action<object>(_ => ExportToXML()),
-                    new Predicate<object>(_ => _logItemsList.Count > 0));
+                return GetCommand("ExportCommand", _ => ExportToXML(),
+                    _ => _logItemsList.Count > 0);
             }
         }
 
@@ -340,14 +340,14 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("FilterByClassCommand", new Action<object>(_ =>
+                return GetCommand("FilterByClassCommand", _ =>
                 {
                     if (SelectedType != null)
                     {
                         _classFilters.Add(SelectedType.ClassText);
                         TrimLogSize();
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -355,14 +355,14 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("FilterByTypeCommand", new Action<object>(_ =>
+                return GetCommand("FilterByTypeCommand", _ =>
                 {
                     if (SelectedType != null)
                     {
                         _typeFilters.Add(SelectedType.TypeText);
                         TrimLogSize();
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -370,8 +370,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("FirstCommand", new Action<object>(_ => NavigateToItem(0)),
-                    new Predicate<object>(_ => !BOF));
+                return GetCommand("FirstCommand", _ => NavigateToItem(0),
+                    _ => !BOF);
             }
         }
 
@@ -379,8 +379,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("LastCommand", new Action<object>(_ => NavigateToItem(_displayItemsList.Count - 1)),
-                    new Predicate<object>(_ => !EOF));
+                return GetCommand("LastCommand", _ => NavigateToItem(_displayItemsList.Count - 1),
+                    _ => !EOF);
             }
         }
 
@@ -388,7 +388,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("NextCommand", new Action<object>(_ =>
+                return GetCommand("NextCommand", _ =>
                 {
                     // With no selection index stays -1, so Next goes to item 0.
                     int index = -1;
@@ -396,7 +396,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                         index = _displayItemsList.IndexOf(SelectedType);
                     if (index <= _displayItemsList.Count - 1)
                         NavigateToItem(index + 1);
-                }), new Predicate<object>(_ => !EOF));
+                }, _ => !EOF);
             }
         }
 
@@ -404,7 +404,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("PreviousCommand", new Action<object>(_ =>
+                return GetCommand("PreviousCommand", _ =>
                 {
                     // With no selection index starts at Count, so Previous goes to the last item.
                     int index = _displayItemsList.Count;
@@ -412,7 +412,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                         index = _displayItemsList.IndexOf(SelectedType);
                     if (index >= 0)
                         NavigateToItem(index - 1);
-                }), new Predicate<object>(_ => !BOF));
+                }, _ => !BOF);
             }
         }
 
@@ -420,8 +420,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("PrintLogCommand", new Action<object>(_ => PrintLog()),
-                    new Predicate<object>(_ => SelectedType != null));
+                return GetCommand("PrintLogCommand", _ => PrintLog(),
+                    _ => SelectedType != null);
             }
         }
 
@@ -429,13 +429,13 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("RemoveEntryCommand", new Action<object>(_ =>
+                return GetCommand("RemoveEntryCommand", _ =>
                 {
                     if (SelectedType != null)
                         _logItemsList.Remove(SelectedType);
                     SelectedType = null;
                     TrimLogSize();
-                }), new Predicate<object>(_ => SelectedType != null));
+                }, _ => SelectedType != null);
             }
         }
 
@@ -443,7 +443,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SearchTypesCommand", new Action<object>(_ =>
+                return GetCommand("SearchTypesCommand", _ =>
                 {
                     if (SearchTypeRequestEvent != null)
                     {
@@ -469,7 +469,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                             }
                         }
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -477,7 +477,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SearchNextTypeCommand", new Action<object>(_ =>
+                return GetCommand("SearchNextTypeCommand", _ =>
                 {
                     if (SearchTypeRequestEvent != null)
                     {
@@ -493,7 +493,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                             }
                         }
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -501,7 +501,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SearchTextCommand", new Action<object>(_ =>
+                return GetCommand("SearchTextCommand", _ =>
                 {
                     if (SearchTextRequestEvent != null)
                     {
@@ -521,7 +521,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                             }
                         }
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -529,7 +529,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SearchNextTextCommand", new Action<object>(_ =>
+                return GetCommand("SearchNextTextCommand", _ =>
                 {
                     if (SearchTextRequestEvent != null)
                     {
@@ -545,7 +545,7 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
                             }
                         }
                     }
-                }), new Predicate<object>(_ => true));
+                }, _ => true);
             }
         }
 
@@ -553,8 +553,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SortByClassCommand", new Action<object>(_ => Sort("ClassText")),
-                    new Predicate<object>(_ => true));
+                return GetCommand("SortByClassCommand", _ => Sort("ClassText"),
+                    _ => true);
             }
         }
 
@@ -562,8 +562,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SortByItemNoCommand", new Action<object>(_ => Sort("ItemNo")),
-                    new Predicate<object>(_ => true));
+                return GetCommand("SortByItemNoCommand", _ => Sort("ItemNo"),
+                    _ => true);
             }
         }
 
@@ -571,8 +571,8 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SortByTypeCommand", new Action<object>(_ => Sort("TypeText")),
-                    new Predicate<object>(_ => true));
+                return GetCommand("SortByTypeCommand", _ => Sort("TypeText"),
+                    _ => true);
             }
         }
 
@@ -580,11 +580,11 @@ namespace ClinSchd.Infrastructure.TraceLog.ViewModels
         {
             get
             {
-                return GetCommand("SuspendCommand", new Action<object>(_ =>
+                return GetCommand("SuspendCommand", _ =>
                 {
                     _suspended = !_suspended;
                     NotifyPropertyChanged("SuspendButtonText");
-                }), new Predicate<object>(_ => !_isExternalLog));
+                }, _ => !_isExternalLog);
             }
         }
 
